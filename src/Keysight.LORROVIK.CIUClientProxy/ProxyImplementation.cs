@@ -256,7 +256,7 @@ namespace Keysight.LORROVIK.mmWave.ClientProxy
 
         void GetConnectionSettings(ref string host, ref int port)
         {
-            string file = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Keysight\S9100A\ConnectionSettings.xml";
+            string file = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Keysight", "S9100A", "ConnectionSettings.xml");
             try
             {
                 using (System.IO.FileStream fs = new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read))
