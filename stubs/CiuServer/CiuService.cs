@@ -91,7 +91,7 @@ namespace Keysight.LORROVIK.CiuServer
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
             {
             }
         }
