@@ -38,7 +38,7 @@ namespace Keysight.LORROVIK.CiuServer
         readonly Dictionary<string, string> mProperties = new Dictionary<string, string> { { "UseTemperatureCompensation", "True" }, { "UseDutIFTddPort", "False" } };
         ReferenceSource mSource = ReferenceSource.Internal;
         readonly Dictionary<string, ulong> mLatches = new Dictionary<string, ulong> { { "LoAttenuator", 0 }, { "IfSwitch", 0 }, { "TxEnable", 0 } };
-        readonly Dictionary<string, bool> mLatchLocks = new Dictionary<string, bool> { { "LoAttenuator", false }, { "IfSwitch", false }, { "TxEnable", false } };
+        readonly Dictionary<string, bool> mLatchLocks;
         readonly double[][] mCalTables = new double[4][];
         readonly double[][] mSavedCalTables = new double[4][];
         readonly DdsConfigurationAcknowledgement[] mDds = { new DdsConfigurationAcknowledgement { Frequency = 100e6, Amplitude = 0.5 }, new DdsConfigurationAcknowledgement { Frequency = 100e6, Amplitude = 0.5 } };
@@ -52,6 +52,7 @@ namespace Keysight.LORROVIK.CiuServer
         {
             mListener = new TcpListener(IPAddress.Loopback, port);
             mE7770 = e7770;
+            mLatchLocks = mLatches.Keys.ToDictionary(name => name, name => false);
             for (int table = 0; table < mCalTables.Length; ++table)
             {
                 mCalTables[table] = new double[CalTableLength];
