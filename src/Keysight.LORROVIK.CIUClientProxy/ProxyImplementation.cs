@@ -363,7 +363,12 @@ namespace Keysight.LORROVIK.mmWave.ClientProxy
                 }
                 catch { }
                 ++messageId;
-            } while (keepPinging);
+            } while (keepPinging && DateTime.Now <= endTime);
+            if (keepPinging)
+            {
+                State = eState.Stopped;
+                throw new CiuFaultException("The CIU Server did not start running in time.");
+            }
 
             // special case for OSS - read current status from the server to avoid a long format load calibration time (~120 s) when the instrument 
             // is in use and a new OSS session starts.

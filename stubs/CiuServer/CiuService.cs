@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Keysight.LORROVIK.CommFabric.Messages;
+using Keysight.LORROVIK.CommFabric.Transport;
 using Keysight.LORROVIK.mmWave.ClientProxy;
 using Newtonsoft.Json;
 
@@ -18,7 +19,7 @@ namespace Keysight.LORROVIK.CiuServer
         const double IfFrequency = 6e9;
         const int CalTableLength = 16;
 
-        static readonly JsonSerializerSettings mSerializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
+        static readonly JsonSerializerSettings mSerializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new MessageBinder() };
         /// <summary>
         /// Minimum and maximum RF frequency of each path, and the sign of the IF in its LO
         /// </summary>
@@ -92,7 +93,7 @@ namespace Keysight.LORROVIK.CiuServer
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
             {
             }
         }

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using Keysight.LORROVIK.CommFabric.Messages;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace Keysight.LORROVIK.CommFabric.Transport
 {
@@ -11,7 +13,7 @@ namespace Keysight.LORROVIK.CommFabric.Transport
     /// </summary>
     public class RequestChannel
     {
-        static readonly JsonSerializerSettings mSerializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects };
+        static readonly JsonSerializerSettings mSerializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new MessageBinder() };
 
         readonly object mLock = new object();
         TcpClient mClient;
@@ -91,6 +93,22 @@ namespace Keysight.LORROVIK.CommFabric.Transport
                 client.Dispose();
             }
             throw new TimeoutException($"No connection to {Address}:{Port} after {MaxRetries} attempts");
+        }
+    }
+
+    /// <summary>
+    /// Resolves the type names of the messages and of the string maps that they carry, and no others
+    /// </summary>
+    public class MessageBinder : DefaultSerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = base.BindToType(assemblyName, typeName);
+            if (typeof(IMessagePayload).IsAssignableFrom(type) || type == typeof(Dictionary<string, string>))
+            {
+                return type;
+            }
+            throw new JsonSerializationException($"{typeName} is not a message");
         }
     }
 }
