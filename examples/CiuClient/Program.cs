@@ -7,7 +7,7 @@ namespace Keysight.LORROVIK.CiuClient
     class Program
     {
         /// <summary>
-        /// Opens a CiuProxy on the host and port of the arguments (localhost 5701 by default) and runs a few jobs
+        /// Opens a CiuProxy on the host and port of the arguments (localhost 5701 by default) and runs a few calls through it
         /// </summary>
         static void Main(string[] args)
         {

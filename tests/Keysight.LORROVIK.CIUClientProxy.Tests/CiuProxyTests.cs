@@ -13,14 +13,14 @@ namespace Keysight.LORROVIK.CIUClientProxy.Tests
     /// <summary>
     /// Each test drives its own stand-in service, on a free loopback port, through an initialized proxy
     /// </summary>
-    public class JobTests : IDisposable
+    public class CiuProxyTests : IDisposable
     {
         public static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Keysight", "S9100A");
 
         readonly CiuService mService = new CiuService(0, false);
         readonly CiuProxy mProxy = new CiuProxy();
 
-        public JobTests()
+        public CiuProxyTests()
         {
             mService.Start();
             mProxy.Open("127.0.0.1", mService.Port);
