@@ -338,7 +338,7 @@ namespace Keysight.LORROVIK.mmWave.ClientProxy
                         switch (reply.ServerStatus)
                         {
                             case Messages.eServerStatus.Initializing:
-                                System.Threading.Thread.Sleep((int)oneSecond.TotalMilliseconds);
+                                System.Threading.Thread.Sleep(oneSecond);
                                 break;
                             case Messages.eServerStatus.Running:
                                 State = eState.Running;
